@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using Serilog;
+
+namespace ElveLor.Services
+{
+    public class LogMonitor
+    {
+        private readonly ApiClient _apiClient;
+        private readonly Dictionary<string, int> _lastRecordIndices = new();
+        
+        public LogMonitor(ApiClient apiClient)
+        {
+            _apiClient = apiClient;
+        }
+
+        public async Task ScanLogsAsync()
+        {
+            try
+            {
+                var logNames = new[] { "System", "Application" };
+                var eventsToSend = new List<object>();
+                
+                foreach (var logName in logNames)
+                {
+                    try 
+                    {
+                        using var eventLog = new EventLog(logName);
+                        int totalEntries = eventLog.Entries.Count;
+                        
+                        if (!_lastRecordIndices.ContainsKey(logName))
+                        {
+                            // First run: Get last 100 entries and start tracking
+                            int startIdx = Math.Max(0, totalEntries - 100);
+                            _lastRecordIndices[logName] = totalEntries;
+                            
+                            Serilog.Log.Information("Initial scan for {Log} log. Checking last {Count} entries starting from {Idx}", logName, totalEntries - startIdx, startIdx);
+                            
+                            for (int i = startIdx; i < totalEntries; i++)
+                            {
+                                var entry = eventLog.Entries[i];
+                                if (entry.EntryType == EventLogEntryType.Error || entry.EntryType == EventLogEntryType.Warning)
+                                {
+                                    eventsToSend.Add(new
+                                    {
+                                        timestamp = entry.TimeGenerated,
+                                        source = $"{logName}: {entry.Source}",
+                                        level = entry.EntryType == EventLogEntryType.Error ? "ERROR" : "WARNING",
+                                        code = entry.InstanceId.ToString(),
+                                        message = entry.Message
+                                    });
+                                }
+                            }
+                            continue; // if initial run, we don't look for "new" ones since totalEntries == lastRecordIndex
+                        }
+                        
+                        var currentLastIndex = _lastRecordIndices[logName];
+                        if (totalEntries > currentLastIndex)
+                        {
+                            // Avoid processing too many at once if a massive event burst happens
+                            int startIdx = currentLastIndex;
+                            int endIdx = Math.Min(totalEntries, currentLastIndex + 50);
+                            
+                            for (int i = startIdx; i < endIdx; i++)
+                            {
+                                var entry = eventLog.Entries[i];
+                                if (entry.EntryType == EventLogEntryType.Error || entry.EntryType == EventLogEntryType.Warning)
+                                {
+                                    eventsToSend.Add(new
+                                    {
+                                        timestamp = entry.TimeGenerated,
+                                        source = $"{logName}: {entry.Source}",
+                                        level = entry.EntryType == EventLogEntryType.Error ? "ERROR" : "WARNING",
+                                        code = entry.InstanceId.ToString(),
+                                        message = entry.Message
+                                    });
+                                }
+                            }
+                            _lastRecordIndices[logName] = endIdx;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Serilog.Log.Warning("Failed to scan Windows Log {Log}: {Msg}", logName, ex.Message);
+                    }
+                }
+                
+                if (eventsToSend.Count > 0)
+                {
+                    Serilog.Log.Information("Found {Count} new system events. Submitting...", eventsToSend.Count);
+                    await _apiClient.SendDeviceEventsAsync(eventsToSend);
+                }
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Error(ex, "Error in LogMonitor scan");
+            }
+        }
+    }
+}
