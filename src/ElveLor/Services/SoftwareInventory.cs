@@ -249,10 +249,21 @@ namespace ElveLor.Services
             }
         }
 
+        // Conta gli aggiornamenti software non installati tramite lo stesso oggetto COM Microsoft.Update.Session.
+        // La ricerca può durare minuti: gira fuori dal thread chiamante.
+        [SupportedOSPlatform("windows")]
         private Task<int> GetPendingUpdatesCountAsync()
         {
-            Log.Debug("Pending updates check requires Windows Update Agent API");
-            return Task.FromResult(0);
+            return Task.Run(() =>
+            {
+                var progType = Type.GetTypeFromProgID("Microsoft.Update.Session")
+                    ?? throw new PlatformNotSupportedException("Windows Update Agent API not available");
+
+                dynamic session  = Activator.CreateInstance(progType)!;
+                dynamic searcher = session.CreateUpdateSearcher();
+                dynamic result   = searcher.Search("IsInstalled=0 and Type='Software'");
+                return (int)result.Updates.Count;
+            });
         }
 
         private bool CheckRebootRequired()

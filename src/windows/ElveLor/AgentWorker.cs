@@ -19,6 +19,7 @@ public class AgentWorker : BackgroundService
     private readonly BackupMonitor _backupMonitor;
     private readonly int _monitoringInterval;
     private string AgentVersion => Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0";
+    private string UpdateUrl => _configuration["UpdateUrl"] ?? "https://rmm.agent-vendor.example";
     private DateTime _lastUpdateCheck = DateTime.MinValue;
     private DateTime _lastTrayRelaunch = DateTime.MinValue;
 
@@ -461,6 +462,20 @@ echo Uninstallation complete.
             {
                 Serilog.Log.Warning("Failed to send Windows Update status");
             }
+
+            // Send backup logs
+            var backupLogs = await _backupMonitor.GetRecentBackupLogsAsync();
+            if (ct.IsCancellationRequested) return;
+
+            var backupSuccess = await _apiClient.SendBackupLogsAsync(backupLogs.Cast<object>().ToList());
+            if (backupSuccess)
+            {
+                Serilog.Log.Information($"Backup logs sent successfully ({backupLogs.Count} items)");
+            }
+            else
+            {
+                Serilog.Log.Warning("Failed to send backup logs");
+            }
         }
         catch (Exception ex)
         {
@@ -478,7 +493,7 @@ echo Uninstallation complete.
             string installerPath = Path.Combine(Path.GetTempPath(), "DiscoveryBridgeInstaller.exe");
             using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) })
             {
-                byte[] bytes = await http.GetByteArrayAsync("https://rmm.agent-vendor.example/discovery/DiscoveryBridgeInstaller.exe", ct);
+                byte[] bytes = await http.GetByteArrayAsync($"{UpdateUrl}/discovery/DiscoveryBridgeInstaller.exe", ct);
                 await File.WriteAllBytesAsync(installerPath, bytes, ct);
             }
             Serilog.Log.Information("Installer del Discovery Bridge scaricato ({Size} byte). Avvio installazione...", new FileInfo(installerPath).Length);
@@ -534,7 +549,7 @@ echo Uninstallation complete.
             Serilog.Log.Information("Checking for agent updates...");
             
             using var client = new HttpClient();
-            string versionContent = await client.GetStringAsync("https://rmm.agent-vendor.example/agent/windows/version.txt", ct);
+            string versionContent = await client.GetStringAsync($"{UpdateUrl}/agent/windows/version.txt", ct);
             string remoteVersionStr = versionContent.Trim();
             string currentVersionStr = AgentVersion;
 
@@ -553,7 +568,7 @@ echo Uninstallation complete.
                     string scriptPath = Path.Combine(tempDir, "update_agent.bat");
 
                     // Download new agent exe
-                    byte[] newExeBytes = await client.GetByteArrayAsync("https://rmm.agent-vendor.example/agent/windows/ElveLor.exe", ct);
+                    byte[] newExeBytes = await client.GetByteArrayAsync($"{UpdateUrl}/agent/windows/ElveLor.exe", ct);
                     await File.WriteAllBytesAsync(newExePath, newExeBytes, ct);
 
                     Serilog.Log.Information("Crypto-validation skipped (Unsigned development build).");
