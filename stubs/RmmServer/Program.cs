@@ -2,7 +2,7 @@
 // part of this project: this one keeps the devices in memory, answers the agent's calls as ApiClient and
 // AgentWorker make them (directly under /api or through the relay /rmmproxy.php), lets a person queue
 // commands and read what each device sent, and serves the update files from a folder. 127.0.0.1 only.
-//   dotnet run --project stubs/RmmServer -- --port 5080 --files DIR [--RegistrationToken TOKEN]
+//   dotnet run --project stubs/RmmServer -- --port 5080 --files ABSOLUTE_DIR [--RegistrationToken TOKEN]
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;

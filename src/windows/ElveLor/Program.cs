@@ -8,6 +8,9 @@ namespace ElveLor;
 
 public static class Program
 {
+    // The log folder, where AgentWorker also looks for the tray icon's force_update.trigger
+    internal static readonly string LogsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ElveLor", "logs");
+
     public static void Main(string[] args)
     {
         if (args.Contains("--tray"))
@@ -38,12 +41,10 @@ public static class Program
     /// <summary>The agent's host: settings, Serilog, the services and AgentWorker, run as the WelsaTiaRMMAgent service on Windows.</summary>
     public static IHost CreateHost(string[] args)
     {
-        // The same folder where AgentWorker looks for the tray icon's force_update.trigger
-        string logsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ElveLor", "logs");
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Information()
             .WriteTo.Console()
-            .WriteTo.File(Path.Combine(logsDir, "agent-.log"), rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14)
+            .WriteTo.File(Path.Combine(LogsDir, "agent-.log"), rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14)
             .CreateLogger();
 
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = args, ContentRootPath = AppContext.BaseDirectory });

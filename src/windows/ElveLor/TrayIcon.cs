@@ -25,9 +25,8 @@ public static class TrayIcon
         {
             try
             {
-                string logsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ElveLor", "logs");
-                Directory.CreateDirectory(logsDir);
-                File.WriteAllText(Path.Combine(logsDir, "force_update.trigger"), DateTime.Now.ToString("O"));
+                Directory.CreateDirectory(Program.LogsDir);
+                File.WriteAllText(Path.Combine(Program.LogsDir, "force_update.trigger"), DateTime.Now.ToString("O"));
                 icon.ShowBalloonTip(3000, "ElveLor", "Sync requested: the agent will send the inventory and check for updates.", ToolTipIcon.Info);
             }
             catch (Exception ex)
