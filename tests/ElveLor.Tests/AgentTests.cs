@@ -160,8 +160,9 @@ public class AgentTests
     [Fact]
     public async Task InstallDiscoveryBridge_DownloadsTheInstaller()
     {
-        string installer = Path.Combine(Path.GetTempPath(), "DiscoveryBridgeInstaller.exe");
-        File.Delete(installer);
+        // Downloaded into the agent's own folder, not into the shared temp folder
+        string installer = Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule!.FileName)!, "Temp", "DiscoveryBridgeInstaller.exe");
+        if (File.Exists(installer)) File.Delete(installer);
         await using var standIn = await StandIn.StartAsync();
         standIn.WriteFile("discovery/DiscoveryBridgeInstaller.exe", "bridge installer");
         var worker = standIn.Worker();
@@ -174,6 +175,7 @@ public class AgentTests
 
         await StandIn.WaitFor(() => { try { return File.ReadAllText(installer) == "bridge installer"; } catch (IOException) { return false; } });
         File.Delete(installer);
+        if (!Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(installer)!).Any()) Directory.Delete(Path.GetDirectoryName(installer)!);
     }
 
     [Fact]

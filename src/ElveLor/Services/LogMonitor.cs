@@ -35,7 +35,7 @@ namespace ElveLor.Services
                         {
                             // First run: Get last 100 entries and start tracking
                             int startIdx = Math.Max(0, totalEntries - 100);
-                            _lastRecordIndices[logName] = totalEntries;
+                            _lastRecordIndices[logName] = totalEntries > 0 ? eventLog.Entries[totalEntries - 1].Index + 1 : 0;
                             
                             Serilog.Log.Information("Initial scan for {Log} log. Checking last {Count} entries starting from {Idx}", logName, totalEntries - startIdx, startIdx);
                             
@@ -54,15 +54,18 @@ namespace ElveLor.Services
                                     });
                                 }
                             }
-                            continue; // if initial run, we don't look for "new" ones since totalEntries == lastRecordIndex
+                            continue; // if initial run, we don't look for "new" ones: the stored record number is past the last entry
                         }
                         
                         var currentLastIndex = _lastRecordIndices[logName];
-                        if (totalEntries > currentLastIndex)
+                        // Position of the next record: a full log drops its oldest entries, a cleared one restarts its numbers
+                        int nextIdx = totalEntries > 0 ? currentLastIndex - eventLog.Entries[0].Index : 0;
+                        if (nextIdx < 0 || nextIdx > totalEntries) nextIdx = 0;
+                        if (totalEntries > nextIdx)
                         {
                             // Avoid processing too many at once if a massive event burst happens
-                            int startIdx = currentLastIndex;
-                            int endIdx = Math.Min(totalEntries, currentLastIndex + 50);
+                            int startIdx = nextIdx;
+                            int endIdx = Math.Min(totalEntries, nextIdx + 50);
                             
                             for (int i = startIdx; i < endIdx; i++)
                             {
@@ -79,7 +82,7 @@ namespace ElveLor.Services
                                     });
                                 }
                             }
-                            _lastRecordIndices[logName] = endIdx;
+                            _lastRecordIndices[logName] = eventLog.Entries[endIdx - 1].Index + 1;
                         }
                     }
                     catch (Exception ex)

@@ -136,7 +136,7 @@ namespace ElveLor.Services
                         if (parsedDate.HasValue)
                         {
                             hotFixDate = parsedDate;
-                            if (!maxQfeDate.HasValue || parsedDate > maxQfeDate)
+                            if ((!maxQfeDate.HasValue || parsedDate > maxQfeDate) && parsedDate <= DateTime.Now.AddDays(1))
                             {
                                 maxQfeDate = parsedDate;
                             }

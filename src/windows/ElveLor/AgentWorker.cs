@@ -490,7 +490,9 @@ echo Uninstallation complete.
     {
         try
         {
-            string installerPath = Path.Combine(Path.GetTempPath(), "DiscoveryBridgeInstaller.exe");
+            string tempDir = Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName) ?? @"C:\Program Files\ElveLor", "Temp");
+            Directory.CreateDirectory(tempDir);
+            string installerPath = Path.Combine(tempDir, "DiscoveryBridgeInstaller.exe");
             using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) })
             {
                 byte[] bytes = await http.GetByteArrayAsync($"{UpdateUrl}/discovery/DiscoveryBridgeInstaller.exe", ct);
@@ -622,12 +624,13 @@ del ""%~f0""
             if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 return;
 
-            var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
+            using var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
             string exePath = currentProcess.MainModule?.FileName ?? "";
             if (string.IsNullOrEmpty(exePath)) return;
 
             // Get all running ElveLor processes
-            var runningProcesses = System.Diagnostics.Process.GetProcessesByName("ElveLor")
+            var allProcesses = System.Diagnostics.Process.GetProcessesByName("ElveLor");
+            var runningProcesses = allProcesses
                 .Where(p => p.Id != currentProcess.Id)
                 .ToList();
 
@@ -653,6 +656,7 @@ del ""%~f0""
                     }
                 }
             }
+            foreach (var p in allProcesses) p.Dispose();
         }
         catch (Exception ex)
         {
