@@ -161,7 +161,8 @@ public class AgentTests
     public async Task InstallDiscoveryBridge_DownloadsTheInstaller()
     {
         // Downloaded into the agent's own folder, not into the shared temp folder
-        string installer = Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule!.FileName)!, "Temp", "DiscoveryBridgeInstaller.exe");
+        string tempDir = Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule!.FileName)!, "Temp");
+        string installer = Path.Combine(tempDir, "DiscoveryBridgeInstaller.exe");
         if (File.Exists(installer)) File.Delete(installer);
         await using var standIn = await StandIn.StartAsync();
         standIn.WriteFile("discovery/DiscoveryBridgeInstaller.exe", "bridge installer");
@@ -175,7 +176,7 @@ public class AgentTests
 
         await StandIn.WaitFor(() => { try { return File.ReadAllText(installer) == "bridge installer"; } catch (IOException) { return false; } });
         File.Delete(installer);
-        if (!Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(installer)!).Any()) Directory.Delete(Path.GetDirectoryName(installer)!);
+        if (!Directory.EnumerateFileSystemEntries(tempDir).Any()) Directory.Delete(tempDir);
     }
 
     [Fact]
