@@ -10,7 +10,7 @@ namespace ElveLor.Services
     public class LogMonitor
     {
         private readonly ApiClient _apiClient;
-        private readonly Dictionary<string, int> _lastRecordIndices = new();
+        private readonly Dictionary<string, int> _nextRecordIndices = new();
         
         public LogMonitor(ApiClient apiClient)
         {
@@ -31,11 +31,11 @@ namespace ElveLor.Services
                         using var eventLog = new EventLog(logName);
                         int totalEntries = eventLog.Entries.Count;
                         
-                        if (!_lastRecordIndices.ContainsKey(logName))
+                        if (!_nextRecordIndices.ContainsKey(logName))
                         {
                             // First run: Get last 100 entries and start tracking
                             int startIdx = Math.Max(0, totalEntries - 100);
-                            _lastRecordIndices[logName] = totalEntries > 0 ? eventLog.Entries[totalEntries - 1].Index + 1 : 0;
+                            _nextRecordIndices[logName] = totalEntries > 0 ? eventLog.Entries[totalEntries - 1].Index + 1 : 0;
                             
                             Serilog.Log.Information("Initial scan for {Log} log. Checking last {Count} entries starting from {Idx}", logName, totalEntries - startIdx, startIdx);
                             
@@ -57,9 +57,9 @@ namespace ElveLor.Services
                             continue; // if initial run, we don't look for "new" ones: the stored record number is past the last entry
                         }
                         
-                        var currentLastIndex = _lastRecordIndices[logName];
+                        var nextRecordIndex = _nextRecordIndices[logName];
                         // Position of the next record: a full log drops its oldest entries, a cleared one restarts its numbers
-                        int nextIdx = totalEntries > 0 ? currentLastIndex - eventLog.Entries[0].Index : 0;
+                        int nextIdx = totalEntries > 0 ? nextRecordIndex - eventLog.Entries[0].Index : 0;
                         if (nextIdx < 0 || nextIdx > totalEntries) nextIdx = 0;
                         if (totalEntries > nextIdx)
                         {
@@ -82,7 +82,7 @@ namespace ElveLor.Services
                                     });
                                 }
                             }
-                            _lastRecordIndices[logName] = eventLog.Entries[endIdx - 1].Index + 1;
+                            _nextRecordIndices[logName] = eventLog.Entries[endIdx - 1].Index + 1;
                         }
                     }
                     catch (Exception ex)
