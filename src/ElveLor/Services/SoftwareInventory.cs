@@ -219,7 +219,7 @@ namespace ElveLor.Services
                 int total        = (int)searcher.GetTotalHistoryCount();
                 if (total <= 0)  return null;
 
-                dynamic history  = searcher.QueryHistory(0, Math.Min((int)total, 200));
+                dynamic history  = searcher.QueryHistory(0, Math.Min(total, 200));
                 DateTime? latest = null;
                 int count        = (int)history.Count;
 

@@ -41,7 +41,7 @@ public class AgentWorker : BackgroundService
 
     private string GetClientId()
     {
-        return _apiClient.ClientId ?? "00000000-0000-0000-0000-000000000000";
+        return _apiClient.ClientId ?? Guid.Empty.ToString();
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -354,7 +354,7 @@ public class AgentWorker : BackgroundService
                     Serilog.Log.Warning("!!! Server requested UNINSTALL_AGENT command. Initiating self-destruct sequence... !!!");
                     try
                     {
-                        // 1. Clear local credentials
+                        // Clear local credentials
                         _apiClient.ClearCredentials();
 
                         string agentDir = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName) ?? @"C:\Program Files\ElveLor";
@@ -389,7 +389,7 @@ echo Uninstallation complete.
                         };
                         System.Diagnostics.Process.Start(startInfo);
 
-                        // 3. Stop service safely from within the service worker
+                        // Stop service safely from within the service worker
                         Environment.Exit(0);
                     }
                     catch (Exception ex)
@@ -553,10 +553,9 @@ echo Uninstallation complete.
             using var client = new HttpClient();
             string versionContent = await client.GetStringAsync($"{UpdateUrl}/agent/windows/version.txt", ct);
             string remoteVersionStr = versionContent.Trim();
-            string currentVersionStr = AgentVersion;
 
             if (Version.TryParse(remoteVersionStr, out Version? remoteVersion) && 
-                Version.TryParse(currentVersionStr, out Version? currentVersion))
+                Version.TryParse(AgentVersion, out Version? currentVersion))
             {
                 if (remoteVersion > currentVersion)
                 {
