@@ -227,12 +227,12 @@ namespace ElveLor.Services
                                 if (pollResp.IsSuccessful && pollResp.Content != null)
                                 {
                                     var pollResult = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(pollResp.Content);
-                                    var pid = pollResult?["id"]?.ToString();
-                                    var psec = pollResult?["agentSecret"]?.ToString();
-                                    if (!string.IsNullOrEmpty(pid) && !string.IsNullOrEmpty(psec))
+                                    var polledId = pollResult?["id"]?.ToString();
+                                    var polledSecret = pollResult?["agentSecret"]?.ToString();
+                                    if (!string.IsNullOrEmpty(polledId) && !string.IsNullOrEmpty(polledSecret))
                                     {
-                                        SaveCredentials(pid, psec);
-                                        Log.Information($"Device registration confirmed via poll. ID: {pid}");
+                                        SaveCredentials(polledId, polledSecret);
+                                        Log.Information($"Device registration confirmed via poll. ID: {polledId}");
                                         return true;
                                     }
                                 }

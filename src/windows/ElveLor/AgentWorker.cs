@@ -529,10 +529,10 @@ echo Uninstallation complete.
             else
             {
                 // fallback grezzo: ferma e cancella il servizio direttamente
-                var ss = new System.Diagnostics.ProcessStartInfo("sc.exe", "stop WelsaTiaDiscoveryBridge") { UseShellExecute = false, CreateNoWindow = true };
-                System.Diagnostics.Process.Start(ss)?.WaitForExit(30_000);
-                var sd = new System.Diagnostics.ProcessStartInfo("sc.exe", "delete WelsaTiaDiscoveryBridge") { UseShellExecute = false, CreateNoWindow = true };
-                System.Diagnostics.Process.Start(sd)?.WaitForExit(30_000);
+                var stopService = new System.Diagnostics.ProcessStartInfo("sc.exe", "stop WelsaTiaDiscoveryBridge") { UseShellExecute = false, CreateNoWindow = true };
+                System.Diagnostics.Process.Start(stopService)?.WaitForExit(30_000);
+                var deleteService = new System.Diagnostics.ProcessStartInfo("sc.exe", "delete WelsaTiaDiscoveryBridge") { UseShellExecute = false, CreateNoWindow = true };
+                System.Diagnostics.Process.Start(deleteService)?.WaitForExit(30_000);
             }
             Serilog.Log.Information("Discovery Bridge rimosso.");
         }
