@@ -19,6 +19,7 @@ public class AgentWorker : BackgroundService
     private readonly BackupMonitor _backupMonitor;
     private readonly int _monitoringInterval;
     private string AgentVersion => Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0";
+    private static string AgentDir => Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName) ?? @"C:\Program Files\ElveLor";
     private string UpdateUrl => _configuration["UpdateUrl"] ?? "https://rmm.agent-vendor.example";
     private DateTime _lastUpdateCheck = DateTime.MinValue;
     private DateTime _lastTrayRelaunch = DateTime.MinValue;
@@ -357,7 +358,6 @@ public class AgentWorker : BackgroundService
                         // Clear local credentials
                         _apiClient.ClearCredentials();
 
-                        string agentDir = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName) ?? @"C:\Program Files\ElveLor";
                         string batchPath = Path.Combine(Path.GetTempPath(), $"uninstall_rmm_{Guid.NewGuid().ToString().Substring(0, 8)}.bat");
                         
                         string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -371,7 +371,7 @@ taskkill /F /IM ElveLor.exe 2>nul
 taskkill /F /IM ElveLorMacUI.exe 2>nul
 taskkill /F /IM ElveLorTray.exe 2>nul
 timeout /t 2 /nobreak > nul
-rmdir /S /Q ""{agentDir}""
+rmdir /S /Q ""{AgentDir}""
 rmdir /S /Q ""{appDataAgentDir}""
 echo Uninstallation complete.
 (goto) 2>nul & del ""%~f0""
@@ -490,7 +490,7 @@ echo Uninstallation complete.
     {
         try
         {
-            string tempDir = Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName) ?? @"C:\Program Files\ElveLor", "Temp");
+            string tempDir = Path.Combine(AgentDir, "Temp");
             Directory.CreateDirectory(tempDir);
             string installerPath = Path.Combine(tempDir, "DiscoveryBridgeInstaller.exe");
             using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) })
@@ -561,8 +561,7 @@ echo Uninstallation complete.
                 {
                     Serilog.Log.Information($"New version available: {remoteVersion}. Current: {currentVersion}. Starting update process...");
 
-                    string agentDir = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName) ?? @"C:\Program Files\ElveLor";
-                    string tempDir = Path.Combine(agentDir, "Temp");
+                    string tempDir = Path.Combine(AgentDir, "Temp");
                     if (!Directory.Exists(tempDir)) Directory.CreateDirectory(tempDir);
 
                     string newExePath = Path.Combine(tempDir, "ElveLor_Update.exe");
