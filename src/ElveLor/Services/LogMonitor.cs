@@ -57,9 +57,8 @@ namespace ElveLor.Services
                             continue; // if initial run, we don't look for "new" ones: the stored record number is past the last entry
                         }
                         
-                        var nextRecordIndex = _nextRecordIndices[logName];
                         // Position of the next record: a full log drops its oldest entries, a cleared one restarts its numbers
-                        int nextIdx = totalEntries > 0 ? nextRecordIndex - eventLog.Entries[0].Index : 0;
+                        int nextIdx = totalEntries > 0 ? _nextRecordIndices[logName] - eventLog.Entries[0].Index : 0;
                         if (nextIdx < 0 || nextIdx > totalEntries) nextIdx = 0;
                         if (totalEntries > nextIdx)
                         {
